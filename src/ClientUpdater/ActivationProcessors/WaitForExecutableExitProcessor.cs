@@ -79,10 +79,10 @@ namespace SyteVia.ClientUpdater.ActivationProcessors {
         foreach (XmlElement element in manifestPropertyCollection) {
           switch (element.Name.ToLower()) {
             case "productname":
-              this._ProductName = element.Value;
+              this._ProductName = element.InnerText;
               break;
             case "distributorname":
-              this._DistributorName = element.Value;
+              this._DistributorName = element.InnerText;
               break;
           }
         }

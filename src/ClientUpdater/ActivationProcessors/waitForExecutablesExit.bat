@@ -1,0 +1,1 @@
+SyteVia.ClientUpdater.WaitForExecutablesExitProcess.exe %*
