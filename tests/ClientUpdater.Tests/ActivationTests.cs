@@ -61,6 +61,19 @@ namespace SyteVia.ClientUpdater.Tests {
       waiter.StandardInput.Close();
     }
 
+    [Fact]
+    public void WaiterReportsAMissingParmsFile() {
+      Library.Common.ExtractResourceStream("SyteVia.ClientUpdater.ActivationProcessors." + waiterExeFileName, folder, waiterExeFileName);
+      Process waiter = Process.Start(new ProcessStartInfo(Path.Combine(folder, waiterExeFileName), "\"missing.updatemgr\" Missing True") {
+        UseShellExecute = false,
+        RedirectStandardError = true
+      });
+      string error = waiter.StandardError.ReadToEnd();
+      waiter.WaitForExit();
+      Assert.NotEqual(0, waiter.ExitCode);
+      Assert.Contains("Exception Type:        FileNotFoundException", error);
+    }
+
     #endregion
 
     #region Helpers
