@@ -15,7 +15,7 @@ namespace SyteVia.ClientUpdater.Tests {
 
     private const string waiterExeFileName = "SyteVia.ClientUpdater.WaitForExecutablesExitProcess.exe";
     private static readonly string folder = Path.GetDirectoryName(typeof(WaitForExecutableExitProcessor).Assembly.Location);
-    private static readonly string parmsPath = Path.Combine(folder, waiterExeFileName + ".updatemgr");
+    private static readonly string parmsPath = Path.Combine(folder, string.Format("{0}.updatemgr", waiterExeFileName));
 
     #endregion
 
@@ -63,7 +63,7 @@ namespace SyteVia.ClientUpdater.Tests {
 
     [Fact]
     public void WaiterReportsAMissingParmsFile() {
-      Library.Common.ExtractResourceStream("SyteVia.ClientUpdater.ActivationProcessors." + waiterExeFileName, folder, waiterExeFileName);
+      Library.Common.ExtractResourceStream(string.Format("SyteVia.ClientUpdater.ActivationProcessors.{0}", waiterExeFileName), folder, waiterExeFileName);
       Process waiter = Process.Start(new ProcessStartInfo(Path.Combine(folder, waiterExeFileName), "\"missing.updatemgr\" Missing True") {
         UseShellExecute = false,
         RedirectStandardError = true
@@ -82,7 +82,7 @@ namespace SyteVia.ClientUpdater.Tests {
     /// Starts a copy of a native program under a manifest executable's name.
     /// </summary>
     private static Process StartProgram(string name) {
-      string path = Path.Combine(folder, name + ".exe");
+      string path = Path.Combine(folder, string.Format("{0}.exe", name));
       File.Copy("/bin/cat", path, true);
       return Process.Start(new ProcessStartInfo(path) { UseShellExecute = false, RedirectStandardInput = true });
     }
@@ -94,7 +94,7 @@ namespace SyteVia.ClientUpdater.Tests {
       string batchPath = Path.Combine(folder, "waitForExecutablesExit.bat");
       File.AppendAllText(batchPath, string.Empty);
       Process.Start("chmod", string.Format("+x \"{0}\"", batchPath)).WaitForExit();
-      string manifestPath = Path.Combine(folder, applicationId + ".xml");
+      string manifestPath = Path.Combine(folder, string.Format("{0}.xml", applicationId));
       File.WriteAllText(manifestPath, string.Format(
         "<manifest><application applicationId=\"{0}\" entryPoint=\"{0}.exe\" /><files><file>{0}.exe</file><file>{0}.dll</file></files>" +
         "<activationProcess><task type=\"{1}, SyteVia.ClientUpdater\" /></activationProcess>" +
