@@ -15,7 +15,8 @@ namespace SyteVia.ClientUpdater.Tests {
 
     private const string waiterExeFileName = "SyteVia.ClientUpdater.WaitForExecutablesExitProcess.exe";
     private static readonly string folder = Path.GetDirectoryName(typeof(WaitForExecutableExitProcessor).Assembly.Location);
-    private static readonly string parmsPath = Path.Combine(folder, string.Format("{0}.updatemgr", waiterExeFileName));
+    private static readonly string waiterPath = Path.Combine(folder, waiterExeFileName);
+    private static readonly string parmsPath = string.Format("{0}.updatemgr", waiterPath);
 
     #endregion
 
@@ -35,11 +36,11 @@ namespace SyteVia.ClientUpdater.Tests {
       Assert.Equal("Distributor", launchParms.DistributorName);
       program.StandardInput.Close();
 
-      File.Delete(Path.Combine(folder, waiterExeFileName));
+      File.Delete(waiterPath);
       using (Mutex mutex = new Mutex(true, "WaitApplication_HandOff")) {
         Assert.False(Activate("HandOff"));
       }
-      Assert.False(File.Exists(Path.Combine(folder, waiterExeFileName)));
+      Assert.False(File.Exists(waiterPath));
     }
 
     [Fact]
@@ -48,7 +49,7 @@ namespace SyteVia.ClientUpdater.Tests {
       Assert.True(Activate("Restart"));
       string pendingPath = Path.Combine(folder, "Restart.pending");
       Assert.True(File.Exists(pendingPath));
-      Process waiter = Process.Start(new ProcessStartInfo(Path.Combine(folder, waiterExeFileName), string.Format("\"{0}\" Restart True", parmsPath)) {
+      Process waiter = Process.Start(new ProcessStartInfo(waiterPath, string.Format("\"{0}\" Restart True", parmsPath)) {
         UseShellExecute = false,
         RedirectStandardInput = true
       });
@@ -64,7 +65,7 @@ namespace SyteVia.ClientUpdater.Tests {
     [Fact]
     public void WaiterReportsAMissingParmsFile() {
       Library.Common.ExtractResourceStream(string.Format("SyteVia.ClientUpdater.ActivationProcessors.{0}", waiterExeFileName), folder, waiterExeFileName);
-      Process waiter = Process.Start(new ProcessStartInfo(Path.Combine(folder, waiterExeFileName), "\"missing.updatemgr\" Missing True") {
+      Process waiter = Process.Start(new ProcessStartInfo(waiterPath, "\"missing.updatemgr\" Missing True") {
         UseShellExecute = false,
         RedirectStandardError = true
       });
