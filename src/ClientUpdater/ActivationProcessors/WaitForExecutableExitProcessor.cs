@@ -12,7 +12,6 @@ using Microsoft.ApplicationBlocks.Updater.Configuration;
 using System.Xml;
 using System.Diagnostics;
 using System.Threading;
-using Diagnostics = System.Diagnostics;
 using SyteVia.Common;
 
 namespace SyteVia.ClientUpdater.ActivationProcessors {
@@ -140,13 +139,13 @@ namespace SyteVia.ClientUpdater.ActivationProcessors {
         string requiredFilesList = Library.Common.ExtractResourceStream("SyteVia.ClientUpdater.ActivationProcessors.RequiredFiles.txt", this.TargetDirectory, "RequiredFiles.txt");
 
         if (string.IsNullOrEmpty(waiterProcessPath) || !System.IO.File.Exists(waiterProcessPath)) {
-          throw new ApplicationException(string.Format("Failed to extract client updater waiter process."));
+          throw new ApplicationException("Failed to extract client updater waiter process.");
         }
         if (string.IsNullOrEmpty(waiterProcessBatch) || !File.Exists(waiterProcessBatch)) {
-          throw new ApplicationException(string.Format("Failed to extract client updater waiter batch."));
+          throw new ApplicationException("Failed to extract client updater waiter batch.");
         }
         if (string.IsNullOrEmpty(requiredFilesList) || !File.Exists(requiredFilesList)) {
-          throw new ApplicationException(string.Format("Failed to extract client updater required files list."));
+          throw new ApplicationException("Failed to extract client updater required files list.");
         }
 
         string waiterProcessConfigFullPath = Path.Combine(this.TargetDirectory, waiterProcessStarterFileName);
