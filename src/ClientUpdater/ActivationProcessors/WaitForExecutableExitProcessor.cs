@@ -148,7 +148,7 @@ namespace SyteVia.ClientUpdater.ActivationProcessors {
           throw new ApplicationException("Failed to extract client updater required files list.");
         }
 
-        string waiterProcessConfigFullPath = Path.Combine(this.TargetDirectory, waiterProcessStarterFileName);
+        string waiterProcessStarterFullPath = Path.Combine(this.TargetDirectory, waiterProcessStarterFileName);
         LaunchParms requestData = new LaunchParms(
           executableFilesRunning,
           entryPointFilesRunning
@@ -159,7 +159,7 @@ namespace SyteVia.ClientUpdater.ActivationProcessors {
           ProductName = this._ProductName,
           DistributorName = this._DistributorName,
         };
-        requestData.Save(waiterProcessConfigFullPath);
+        requestData.Save(waiterProcessStarterFullPath);
 
         Library.Common.CopyLocalFile(Path.GetFileName(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile), this.TargetDirectory, waiterProcessConfigFileName);
 
@@ -189,7 +189,7 @@ namespace SyteVia.ClientUpdater.ActivationProcessors {
 
         Process.Start(new ProcessStartInfo(waiterProcessBatch) {
           WorkingDirectory = this.TargetDirectory,
-          Arguments = string.Format(CultureInfo.InvariantCulture, @"""{0}"" {1} {2} {3}", waiterProcessConfigFullPath, this.taskToProcess.Manifest.Application.ApplicationId, this.taskToProcess.Manifest.Mandatory, Library.Common.AppendDebugRequestedString()),
+          Arguments = string.Format(CultureInfo.InvariantCulture, @"""{0}"" {1} {2} {3}", waiterProcessStarterFullPath, this.taskToProcess.Manifest.Application.ApplicationId, this.taskToProcess.Manifest.Mandatory, Library.Common.AppendDebugRequestedString()),
           WindowStyle = ProcessWindowStyle.Hidden,
           CreateNoWindow = true,
           UseShellExecute = false,
