@@ -56,9 +56,7 @@ namespace SyteVia.Common {
     /// <param name="defaultValue"></param>
     /// <returns></returns>
     public static string String(object value, string defaultValue) {
-      string retVal = NullableString(value);
-
-      return retVal ?? (defaultValue ?? string.Empty);
+      return NullableString(value) ?? (defaultValue ?? string.Empty);
     }
 
     /// <summary>
